@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Windows;
-using System.IO; using System.Net.Security;
+using System.IO;
 
 namespace SelroTor
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Newtonsoft.Json;
-using System.IO; using System.Runtime.Serialization;
 
 namespace SelroTor
 {

@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using System.IO; using System.Windows.Threading;
+using System.IO;
 
 namespace SelroTor
 {
