@@ -8,7 +8,7 @@ using System.IO;
 namespace SelroTor
 {
     /// <summary>
-    /// Télécahrger des fichier grace a un setup.dta
+    /// Télécharger des fichiers grace a un setup.dta
     /// </summary>
     public class Download : IDisposable
     {
@@ -16,7 +16,7 @@ namespace SelroTor
         private const String Modem = "../MODEM/";
 
         public delegate void DelegateSetErreur(String Message, bool ShouldWait = true, bool ShouldClose=true);
-        public delegate void DelegateSetNbRestant(int percent);
+        public delegate void DelegateSetNbRestant(int Nombre);
         public delegate void DelegateSetProgressFile(int percent);
         public delegate void DelegateSetProgressGlobal(String FileName, int? percent = null);
 
@@ -134,13 +134,13 @@ namespace SelroTor
             {
                 for (int i = 0; i < Str.Length; i = i + 3)
                 {
-                    var sfx = Str.Substring(i, 2) + "CAT.TXT";
+                    var FichierCat = Str.Substring(i, 2) + "CAT.TXT";
                     try
                     {
-                        SetProgressGlobal(sfx);
-                        TryDownload(Cfg.BaseUrl() + sfx, Modem + sfx);
+                        SetProgressGlobal(FichierCat);
+                        TryDownload(Cfg.BaseUrl() + FichierCat, Modem + FichierCat);
 
-                        String[] lines = File.ReadAllLines(Modem + sfx);
+                        String[] lines = File.ReadAllLines(Modem + FichierCat);
 
                         foreach (string line in lines)
                         {

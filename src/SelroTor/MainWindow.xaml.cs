@@ -253,7 +253,7 @@ namespace SelroTor
             { }
         }
 
-        public void SetProgressDown(int perceantage)
+        public void SetProgressDown(int percent)
         {
             try
             {
@@ -261,7 +261,7 @@ namespace SelroTor
                 {
                     if (this != null && !IsClosing)
                     {
-                        ProgessFichier.Value = perceantage;
+                        ProgessFichier.Value = percent;
                     }
                 });
             }
