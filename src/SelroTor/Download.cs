@@ -72,7 +72,7 @@ namespace SelroTor
                 Dl.Proxy = new WebProxy(Cfg.Proxy.Server, Cfg.Proxy.Port);
                 if (!String.IsNullOrWhiteSpace(Cfg.Proxy.User))
                 {
-                    ((WebProxy)Dl.Proxy).Credentials = new NetworkCredential(Cfg.Proxy.User, Cfg.Proxy.Password);
+                    Dl.Proxy.Credentials = new NetworkCredential(Cfg.Proxy.User, Cfg.Proxy.Password);
                 }
             }
 
